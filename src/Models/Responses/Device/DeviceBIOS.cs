@@ -1,0 +1,10 @@
+namespace Terminal.Sdk.Models;
+
+public class DeviceBIOS
+{
+	public string? SMBIOSBIOSVersion { get; set; }
+	public string? Manufacturer { get; set; }
+	public string? Name { get; set; }
+	public string? SerialNumber { get; set; }
+	public string? Version { get; set; }
+}

@@ -1,0 +1,10 @@
+namespace Terminal.Sdk.Models;
+
+public enum TerminalTaskStatus
+{
+    InProcess,
+
+    Success,
+
+    Failed
+}
