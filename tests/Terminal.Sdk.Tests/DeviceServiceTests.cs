@@ -3,24 +3,34 @@ using Xunit;
 
 namespace Terminal.Sdk.Tests;
 
-public class DeviceServiceTests : IDisposable
+// Keeps the machine's device context file as it was before a test.
+internal sealed class SavedContextFile : IDisposable
 {
-    private static readonly string ContextFile = Path.Combine(
+    public static readonly string ContextFile = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "VersionControl", "data", "context");
 
-    private readonly byte[]? _savedContext = File.Exists(ContextFile) ? File.ReadAllBytes(ContextFile) : null;
+    private readonly byte[]? _saved = File.Exists(ContextFile) ? File.ReadAllBytes(ContextFile) : null;
 
     public void Dispose()
     {
-        if (_savedContext != null)
+        if (_saved != null)
         {
-            File.WriteAllBytes(ContextFile, _savedContext);
+            File.WriteAllBytes(ContextFile, _saved);
         }
         else
         {
             File.Delete(ContextFile);
         }
     }
+}
+
+public class DeviceServiceTests : IDisposable
+{
+    private static readonly string ContextFile = SavedContextFile.ContextFile;
+
+    private readonly SavedContextFile _savedContext = new();
+
+    public void Dispose() => _savedContext.Dispose();
 
     [Fact]
     public void TryGetDeviceGuid_CreatesTheGuidOnce_AndAnotherServiceReadsItBack()
