@@ -4,6 +4,7 @@ using System.Net;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using RabbitMQ.Client;
 
 namespace TerminalServer;
 
@@ -17,6 +18,8 @@ public class StubServer : IDisposable
     private readonly Dictionary<(Guid TerminalId, string Key), JObject> _configs = new();
     private readonly Dictionary<Guid, (Guid TerminalId, JObject Task)> _tasks = new();
     private readonly Dictionary<Guid, byte[]> _files = new();
+    private IConnection? _connection;
+    private IModel? _channel;
 
     public StubServer(string url, string componentKey, string componentToken, JObject? rabbitMqConfig = null)
     {
@@ -37,6 +40,7 @@ public class StubServer : IDisposable
     public void Dispose()
     {
         _listener.Close();
+        _connection?.Close();
     }
 
     private async Task ServeAsync()
@@ -100,6 +104,7 @@ public class StubServer : IDisposable
                 var config = Config(id, (string)update["key"]!);
                 config["data"] = update["data"];
                 config["updated_at"] = DateTimeOffset.UtcNow;
+                Publish(id, "config_updated", update);
                 return (200, null);
             case "POST terminals/tasks":
                 var created = JObject.Parse(text);
@@ -108,6 +113,7 @@ public class StubServer : IDisposable
                 created["result"] = null;
                 created["created_at"] = DateTimeOffset.UtcNow;
                 _tasks[(Guid)created["id"]!] = (id, created);
+                Publish(id, "task_created", created);
                 return (200, created);
             case "GET tasks/" when found:
                 return (200, task.Task);
@@ -140,6 +146,24 @@ public class StubServer : IDisposable
         }
 
         return (401, new JObject { ["error"] = "invalid_client" });
+    }
+
+    // Publishes {"method": ..., "data": ...} to the terminal's fanout exchange.
+    private void Publish(Guid terminalId, string method, JToken data)
+    {
+        if (_channel == null)
+        {
+            _connection = new ConnectionFactory
+            {
+                HostName = (string)_rabbitMqConfig["host"]!, Port = (int)_rabbitMqConfig["port"]!, UserName = (string)_rabbitMqConfig["user"]!,
+                Password = (string)_rabbitMqConfig["password"]!, VirtualHost = (string)_rabbitMqConfig["vhost"]!,
+            }.CreateConnection();
+            _channel = _connection.CreateModel();
+        }
+
+        _channel.ExchangeDeclare(terminalId.ToString(), ExchangeType.Fanout);
+        var message = new JObject { ["method"] = method, ["data"] = data }.ToString(Formatting.None);
+        _channel.BasicPublish(terminalId.ToString(), string.Empty, null, Encoding.UTF8.GetBytes(message));
     }
 
     // The ComponentConfig of a terminal's key; data null until it is put.

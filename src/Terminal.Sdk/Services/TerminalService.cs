@@ -4,6 +4,8 @@ using System.Net.Http.Headers;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using RabbitMQ.Client;
+using RabbitMQ.Client.Events;
 using Serilog;
 using Terminal.Sdk.Helpers;
 using Terminal.Sdk.Interfaces;
@@ -25,6 +27,9 @@ public class TerminalService : ITerminalService
     private KeycloackToken? _token;
     private DateTime _tokenExpiresAt;
     private Guid _terminalId;
+    private RabbitMqConfig? _rabbitMqConfig;
+    private IConnection? _connection;
+    private IModel? _channel;
 
     public TerminalService(TerminalSdkSettings settings, IDeviceService deviceService, ILogger logger)
     {
@@ -77,6 +82,7 @@ public class TerminalService : ITerminalService
         var response = JObject.Parse(await SendAsync(HttpMethod.Post, $"/terminals/{TerminalId}/connect", new ConnectBody { Attributes = GetAttributes() }));
         var connect = response.ToObject<ConnectDTO>()!;
         _terminalId = connect.Id;
+        _rabbitMqConfig = connect.RabbitMqConfig;
         IsConnected = true;
         _logger.Information("[TerminalService]: Connected as terminal {TerminalId}", _terminalId);
 
@@ -118,9 +124,52 @@ public class TerminalService : ITerminalService
         await SendAsync(HttpMethod.Post, $"/tasks/{taskId}/complete", new CompleteTaskBody<TResult> { Status = terminalTaskStatus, Result = result });
     }
 
-    public Task ConnectWithMqAsync() => throw new NotImplementedException();
+    public async Task ConnectWithMqAsync()
+    {
+        await ConnectAsync();
+        var factory = new ConnectionFactory
+        {
+            HostName = _rabbitMqConfig!.Host, Port = _rabbitMqConfig.Port, UserName = _rabbitMqConfig.User,
+            Password = _rabbitMqConfig.Password, VirtualHost = _rabbitMqConfig.Vhost,
+        };
+        _connection = factory.CreateConnection();
+        _channel = _connection.CreateModel();
+        var exchange = _terminalId.ToString();
+        _channel.ExchangeDeclare(exchange, ExchangeType.Fanout);
+        var queue = _channel.QueueDeclare().QueueName;
+        _channel.QueueBind(queue, exchange, string.Empty);
+        var consumer = new EventingBasicConsumer(_channel);
+        consumer.Received += (_, delivery) => OnMessage(Encoding.UTF8.GetString(delivery.Body.ToArray()));
+        _channel.BasicConsume(queue, true, consumer);
+        _logger.Information("[TerminalService]: Listening on exchange {Exchange}", exchange);
+    }
 
-    public void Disconnect() => throw new NotImplementedException();
+    public void Disconnect()
+    {
+        IsConnected = false;
+        _channel?.Close();
+        _connection?.Close();
+        _channel = null;
+        _connection = null;
+        _logger.Information("[TerminalService]: Disconnected");
+    }
+
+    private void OnMessage(string json)
+    {
+        var message = JsonConvert.DeserializeObject<TerminalMessage<JObject>>(json)!;
+        if (message.Method == "task_created")
+        {
+            HandleTask(message.Data);
+        }
+        else if (message.Method == "config_updated")
+        {
+            var update = message.Data.ToObject<UpdateConfig<JToken>>()!;
+            if (update.Key == _settings.ComponentKey)
+            {
+                Handle("config", _configHandler, update.Data);
+            }
+        }
+    }
 
     private void HandleTask(JToken task)
     {
