@@ -1,5 +1,5 @@
 // Stand-in for the terminal server and its sign-in (Keycloak-style client credentials): a plain in-memory
-// HttpListener server that follows PROTOCOL.md, for the tests and the README's example. Not the real server.
+// HttpListener server that answers TerminalService as the real one does, for the tests and the example. Not the real server.
 using System.Net;
 using System.Text;
 using Newtonsoft.Json;
