@@ -26,8 +26,6 @@ internal sealed class SavedContextFile : IDisposable
 
 public class DeviceServiceTests : IDisposable
 {
-    private static readonly string ContextFile = SavedContextFile.ContextFile;
-
     private readonly SavedContextFile _savedContext = new();
 
     public void Dispose() => _savedContext.Dispose();
@@ -35,7 +33,7 @@ public class DeviceServiceTests : IDisposable
     [Fact]
     public void TryGetDeviceGuid_CreatesTheGuidOnce_AndAnotherServiceReadsItBack()
     {
-        File.Delete(ContextFile);
+        File.Delete(SavedContextFile.ContextFile);
 
         var created = new DeviceService(new TestLog().Logger).TryGetDeviceGuid();
 
@@ -47,7 +45,7 @@ public class DeviceServiceTests : IDisposable
     public void TryGetDeviceGuid_GivesEmpty_WhenTheContextFileHasTheWrongLength()
     {
         new DeviceService(new TestLog().Logger).TryGetDeviceGuid();
-        File.WriteAllBytes(ContextFile, new byte[5]);
+        File.WriteAllBytes(SavedContextFile.ContextFile, new byte[5]);
 
         Assert.Equal(Guid.Empty, new DeviceService(new TestLog().Logger).TryGetDeviceGuid());
     }

@@ -22,8 +22,8 @@ public class LiveMessagesTests : IDisposable
     public async Task TasksAndConfigsThatAnotherServicePuts_ReachTheHandlers()
     {
         var listener = _standIn.Service(_terminalId);
-        var task = new TaskCompletionSource<TerminalTask<Dictionary<string, string>>>();
-        var config = new TaskCompletionSource<Dictionary<string, string>>();
+        var task = new TaskCompletionSource<TerminalTask<Dictionary<string, string>>>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var config = new TaskCompletionSource<Dictionary<string, string>>(TaskCreationOptions.RunContinuationsAsynchronously);
         listener.OnTaskCreated<Dictionary<string, string>>("print", t => task.TrySetResult(t));
         listener.OnConfigUpdated<Dictionary<string, string>>(c => config.TrySetResult(c));
         await listener.ConnectWithMqAsync();
@@ -43,7 +43,7 @@ public class LiveMessagesTests : IDisposable
     public async Task UnhandledAndFailingMessages_AreLogged_AndNothingArrivesAfterDisconnect()
     {
         var listener = _standIn.Service(_terminalId);
-        var next = new TaskCompletionSource<string>();
+        var next = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         listener.OnTaskCreated<Dictionary<string, string>>("print", t =>
             next.TrySetResult(t.Payload["text"] == "fail" ? throw new InvalidOperationException("paper out") : t.Payload["text"]));
         await listener.ConnectWithMqAsync();
