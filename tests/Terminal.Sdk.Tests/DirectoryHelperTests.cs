@@ -22,15 +22,20 @@ public class DirectoryHelperTests : IDisposable
     }
 
     [Fact]
-    public void ClearReadOnlyDeep_ClearsReadOnlyFiles()
+    public void ClearReadOnlyDeep_ClearsReadOnlyFiles_AtEveryDepth()
     {
         var file = Path.Combine(Directory.CreateDirectory(Path.Combine(_root, "sub")).FullName, "file.txt");
-        File.WriteAllText(file, "text");
-        File.SetAttributes(file, FileAttributes.ReadOnly);
+        var deepFile = Path.Combine(Directory.CreateDirectory(Path.Combine(_root, "sub", "deeper")).FullName, "file.txt");
+        foreach (var path in new[] { file, deepFile })
+        {
+            File.WriteAllText(path, "text");
+            File.SetAttributes(path, FileAttributes.ReadOnly);
+        }
 
         DirectoryHelper.ClearReadOnlyDeep(new DirectoryInfo(_root));
 
         Assert.False(new FileInfo(file).IsReadOnly);
+        Assert.False(new FileInfo(deepFile).IsReadOnly);
     }
 
     [Fact]

@@ -9,7 +9,7 @@ public static class DirectoryHelper
     public static void ClearReadOnlyDeep(DirectoryInfo parentDirectory)
     {
         ClearReadOnly(parentDirectory);
-        parentDirectory.GetDirectories().ToList().ForEach(i => { ClearReadOnly(i); });
+        parentDirectory.GetDirectories().ToList().ForEach(i => { ClearReadOnlyDeep(i); });
     }
 
     private static void ClearReadOnly(DirectoryInfo parentDirectory)
