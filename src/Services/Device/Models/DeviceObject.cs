@@ -11,7 +11,7 @@ public class DeviceObject
 	{
 		try
 		{
-			return ManagementObject[key]?.ToString() ?? null!;
+			return ManagementObject[key]?.ToString()!;
 		}
 		catch (Exception ex)
 		{

@@ -14,7 +14,7 @@ public class TerminalTask
     public TerminalTaskStatus Status { get; set; } = TerminalTaskStatus.Success;
 
     [JsonProperty("result")] 
-    public object? Result { get; set; } = null!;
+    public object? Result { get; set; }
 
     [JsonProperty("created_at")] 
     public DateTimeOffset CreatedAt { get; set; }
